@@ -53,62 +53,62 @@ internal static class FybLink
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static int LevelInner() => FortifyApi.Level;
+    private static int LevelInner() => HoldTheFort.FortifyApi.Level;
 
     /// <summary>
     /// These wrappers name FortifyApi directly, so they must only run once Present is true.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)] public static string Version() => FortifyApi.Version;
+    [MethodImpl(MethodImplOptions.NoInlining)] public static string Version() => HoldTheFort.FortifyApi.Version;
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public static bool DevKeys() => FortifyApi.DevKeys;
+    [MethodImpl(MethodImplOptions.NoInlining)] public static bool DevKeys() => HoldTheFort.FortifyApi.DevKeys;
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public static KeyCode UseKey() => FortifyApi.UseKey;
+    [MethodImpl(MethodImplOptions.NoInlining)] public static KeyCode UseKey() => HoldTheFort.FortifyApi.UseKey;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void LogEvent(string kind, string place, int crew, string outcome)
-        => FortifyApi.LogEvent(kind, place, crew, outcome);
+        => HoldTheFort.FortifyApi.LogEvent(kind, place, crew, outcome);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static IReadOnlyList<(string Name, AudioClip Clip)> Songs() => FortifyApi.YourSongs;
+    public static IReadOnlyList<(string Name, AudioClip Clip)> Songs() => HoldTheFort.FortifyApi.YourSongs;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ReserveArea(string key, Vector3 c, float r, float lot)
-        => FortifyApi.ReserveArea(key, c, r, lot);
+        => HoldTheFort.FortifyApi.ReserveArea(key, c, r, lot);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void AddBuildArea(string key, Func<Vector3, bool> inside, Transform frame)
-        => FortifyApi.AddBuildArea(key, inside, frame);
+        => HoldTheFort.FortifyApi.AddBuildArea(key, inside, frame);
 
     [MethodImpl(MethodImplOptions.NoInlining)] public static void RemoveBuildArea(string key)
-        => FortifyApi.RemoveBuildArea(key);
+        => HoldTheFort.FortifyApi.RemoveBuildArea(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void AddShelter(string key, Func<Vector3, bool> inside)
-        => FortifyApi.AddShelter(key, inside);
+        => HoldTheFort.FortifyApi.AddShelter(key, inside);
 
     [MethodImpl(MethodImplOptions.NoInlining)] public static void RemoveShelter(string key)
-        => FortifyApi.RemoveShelter(key);
+        => HoldTheFort.FortifyApi.RemoveShelter(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void AddTreeClearing(string key, Vector3 c, float r)
-        => FortifyApi.AddTreeClearing(key, c, r);
+        => HoldTheFort.FortifyApi.AddTreeClearing(key, c, r);
 
     [MethodImpl(MethodImplOptions.NoInlining)] public static void RemoveTreeClearing(string key)
-        => FortifyApi.RemoveTreeClearing(key);
+        => HoldTheFort.FortifyApi.RemoveTreeClearing(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static bool ParkFoodTruck(string key, Vector3 p, float yaw) => FortifyApi.ParkFoodTruck(key, p, yaw);
+    public static bool ParkFoodTruck(string key, Vector3 p, float yaw) => HoldTheFort.FortifyApi.ParkFoodTruck(key, p, yaw);
 
     [MethodImpl(MethodImplOptions.NoInlining)] public static void ReleaseFoodTruck(string key)
-        => FortifyApi.ReleaseFoodTruck(key);
+        => HoldTheFort.FortifyApi.ReleaseFoodTruck(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)] public static bool FoodTruckParkedBy(string key)
-        => FortifyApi.FoodTruckParkedBy(key);
+        => HoldTheFort.FortifyApi.FoodTruckParkedBy(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void DevView(Vector3 from, Vector3 at) => FortifyApi.DevView(from, at);
+    public static void DevView(Vector3 from, Vector3 at) => HoldTheFort.FortifyApi.DevView(from, at);
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public static void DevViewEnd() => FortifyApi.DevViewEnd();
+    [MethodImpl(MethodImplOptions.NoInlining)] public static void DevViewEnd() => HoldTheFort.FortifyApi.DevViewEnd();
 
     /// <summary>
     /// Sets Fortify's static InputUtil.Suppressed flag by reflection, so Fortify's hotkeys stop

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using HarmonyLib;
 using MelonLoader;
-using S1API.Entities;
 using S1API.PhoneApp;
 using S1API.UI;
 using S1API.Utils;
@@ -199,7 +198,7 @@ namespace SellProperty
             var sb = new StringBuilder(_message ?? "");
             foreach (var p in owned)
             {
-                var q = Realty.Price(p, detailed: false);
+                var q = Realty.Price(p, countStored: false);
                 quotes.Add(q);
                 // Any change in a name or total changes the signature and rebuilds the list.
                 sb.Append(q.Name).Append(q.Total).Append(';');
@@ -299,9 +298,9 @@ namespace SellProperty
         private void AskToSell(Il2CppScheduleOne.Property.Property p)
         {
             if (p == null || _confirm == null) return;
-            // Priced again with detailed: true for the prompt, while the list uses detailed:
-            // false.
-            var q = Realty.Price(p, detailed: true);
+            // Priced again with countStored: true for the prompt, while the list uses
+            // countStored: false.
+            var q = Realty.Price(p, countStored: true);
             var sb = new StringBuilder();
             sb.Append($"<size=26><b>Sell {q.Name}?</b></size>\n\n");
             sb.Append($"You get <b>${q.Total:N0}</b> in your bank account");

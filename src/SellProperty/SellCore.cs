@@ -3,6 +3,8 @@ using MelonLoader;
 using UnityEngine;
 using FybCommon;
 
+[assembly: MelonInfo(typeof(SellProperty.SellCore), "Sell Property", "1.0.0", "Sell Property authors")]
+
 namespace SellProperty
 {
     /// <summary>
