@@ -59,7 +59,8 @@ namespace StandIn
             var created = world.TryGetProperty("created", out var c) ? c.GetDateTime().ToUniversalTime() : default;
             lm.ActiveSaveInfo = new SaveInfo { SavePath = folder, DateCreated = new Il2CppSystem.DateTime(created) };
             lm.LoadedGameFolderPath = folder;
-            Registry.Items["cash"] = new ItemDefinition { ID = "cash", Icon = Blank(32) };
+            // The item registry is the game's, loaded once and kept across saves.
+            if (!Registry.Items.ContainsKey("cash")) Registry.Items["cash"] = new ItemDefinition { ID = "cash", Icon = Blank(32) };
 
             var player = new GameObject("Player");
             var cam = player.AddComponent<PlayerCamera>();
@@ -182,7 +183,6 @@ namespace StandIn
             Property.Properties.Clear(); Property.OwnedProperties.Clear(); Property.UnownedProperties.Clear();
             Business.OwnedBusinesses.Clear(); Business.UnownedBusinesses.Clear();
             NPCManager.NPCRegistry.Clear();
-            Registry.Items.Clear();
             GraphicsSettings.currentRenderPipeline = null;
             Apps.Clear();
         }
