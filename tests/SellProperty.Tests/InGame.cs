@@ -58,6 +58,14 @@ namespace SellProperty.Tests
             Game.Frame();
         }
 
+        /// <summary>Loads a new save and opens the app on the phone.</summary>
+        protected void OpenApp(string world = null)
+        {
+            Load(world);
+            Game.Open();
+            Game.Frame();
+        }
+
         /// <summary>Taps the button of the row whose text starts with name.</summary>
         protected static void Ask(string name)
         {

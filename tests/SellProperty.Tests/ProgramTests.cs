@@ -1,5 +1,7 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
 using Il2CppScheduleOne.Variables;
 using Il2CppScheduleOne.Vehicles;
 using S1API.Money;
@@ -22,7 +24,7 @@ namespace SellProperty.Tests
         [Fact]
         public void List_ShowsOwnedPlacesByNameLeavingOutHomeAndUnpriced_ThenTheEmptyNotice()
         {
-            Load("""
+            OpenApp("""
                 { "properties": [ { "code": "zoo", "name": "Zoo", "price": 100, "owned": true },
                     { "code": "free", "name": "Free", "price": 0, "owned": true },
                     { "code": "shack", "name": "Shack", "price": 75, "owned": true, "home": true },
@@ -30,23 +32,17 @@ namespace SellProperty.Tests
                     { "code": "shop", "name": "Shop", "price": 10, "owned": false } ],
                   "cars": [ { "name": "Van", "price": 12000 } ] }
                 """);
-            Game.Open();
-            Game.Frame();
             Assert.Equal(new[] { "attic", "Zoo", "Van  car" }, Game.Screen().Where(l => l.Contains("\nPaid")).Select(l => l.Split('\n')[0]));
             Assert.Contains("Van  car\nPaid $12,000.  Sells for $9,000\n[3] Sell $9,000", Screen);
 
-            Load("""{ "properties": [ { "code": "shack", "name": "Shack", "price": 75, "owned": true, "home": true } ] }""");
-            Game.Open();
-            Game.Frame();
+            OpenApp("""{ "properties": [ { "code": "shack", "name": "Shack", "price": 75, "owned": true, "home": true } ] }""");
             Assert.Contains("You don't own anything you can sell right now.", Screen);
         }
 
         [Fact]
         public void SellPlace_PromptKeepAndSell_PaysClearsAndPutsItBackOnTheMarket()
         {
-            Load();
-            Game.Open();
-            Game.Frame();
+            OpenApp();
             Ask("Barn");
             Assert.Contains("You get $39,000 in your bank account: $37,500 for the place and $1,500 for the 2 piece(s) of equipment inside.", Screen);
             Assert.Contains("Your 2 worker(s) there will be let go.", Screen);
@@ -78,9 +74,7 @@ namespace SellProperty.Tests
         [Fact]
         public void SellCar_PaysForAFreeCar_RefusesAnOccupiedOneOrAFullTrunk()
         {
-            Load();
-            Game.Open();
-            Game.Frame();
+            OpenApp();
             var van = VehicleManager.Instance.PlayerOwnedVehicles.First(v => v.VehicleName == "Van");
             float before = Money.Balance;
             Ask("Van");
@@ -114,9 +108,7 @@ namespace SellProperty.Tests
         [Fact]
         public void SoldStaysSold_SaveWritesTheListAndTheNextLoadKeepsThePlaceOnTheMarketUnpaid()
         {
-            Load();
-            Game.Open();
-            Game.Frame();
+            OpenApp();
             Ask("Barn");
             Press("Sell it");
             Game.Save();
@@ -133,9 +125,7 @@ namespace SellProperty.Tests
         [Fact]
         public void SoldList_AnEarlierGamesFileIsSetAside_AndTheCompanionsOlderSaveIsPickedUpOnce()
         {
-            Load();
-            Game.Open();
-            Game.Frame();
+            OpenApp();
             Ask("Barn");
             Press("Sell it");
             Game.Save();
@@ -162,9 +152,7 @@ namespace SellProperty.Tests
         [Fact]
         public void BoughtBack_ASoldPlaceBoughtAgainLeavesTheSoldList()
         {
-            Load();
-            Game.Open();
-            Game.Frame();
+            OpenApp();
             Ask("Barn");
             Press("Sell it");
             Assert.True(Game.Buy("barn"));
@@ -177,9 +165,7 @@ namespace SellProperty.Tests
         [Fact]
         public void Multiplayer_AGuestsCarSaleGoesToTheHost_AndAGuestCantSellPlaces()
         {
-            Load();
-            Game.Open();
-            Game.Frame();
+            OpenApp();
             var van = VehicleManager.Instance.PlayerOwnedVehicles.First(v => v.VehicleName == "Van");
             float before = Money.Balance;
             Game.SetRole(false);
@@ -202,9 +188,7 @@ namespace SellProperty.Tests
         [Fact]
         public void BackToTheMenu_DropsThePendingSaleAndTheUnsavedSale()
         {
-            Load();
-            Game.Open();
-            Game.Frame();
+            OpenApp();
             Ask("Barn");
             Press("Sell it");
             Ask("Laundry");
@@ -229,6 +213,34 @@ namespace SellProperty.Tests
             Assert.Contains("Your cars sell for 75% of what you paid. Sell your places in Fortify Your Base's Realty app.", screen);
             Assert.DoesNotContain("Barn", screen);
             Assert.Contains("Van  car", screen);
+        }
+
+        /// <summary>Loads the mod, the stand-ins and the companion into a context of their own, as if installed.</summary>
+        private sealed class WithCompanion : AssemblyLoadContext
+        {
+            public WithCompanion() : base(true) { }
+            protected override Assembly Load(AssemblyName name) => name.Name is "Game" or "HoldTheFort" or "SellProperty"
+                ? LoadFromAssemblyPath(Path.Combine(System.AppContext.BaseDirectory, name.Name + ".dll")) : null;
+        }
+
+        [Fact]
+        public void WithTheCompanion_ItsUseKeyAndDevKeysWin()
+        {
+            // Read here first, so this context's answer stays "not linked" whatever is loaded below.
+            Assert.False(FybCommon.FortifyApi.Linked);
+            var preferences = Path.Combine(Root, "UserData", "MelonPreferences.cfg");
+            File.WriteAllText(preferences, "[HoldTheFort]\nUseKey = F\nDevKeys = true\n[SellProperty]\nUseKey = G\n");
+            try
+            {
+                var context = new WithCompanion();
+                context.LoadFromAssemblyName(new AssemblyName("HoldTheFort"));
+                var mod = context.LoadFromAssemblyName(new AssemblyName("SellProperty"));
+                context.LoadFromAssemblyName(new AssemblyName("Game")).GetType("MelonLoader.MelonMod").GetMethod("Load").Invoke(null, new object[] { mod });
+                var api = mod.GetType("FybCommon.FortifyApi");
+                Assert.Equal("F", api.GetProperty("UseKey").GetValue(null).ToString());
+                Assert.True((bool)api.GetProperty("DevKeys").GetValue(null));
+            }
+            finally { File.Delete(preferences); }
         }
     }
 }
