@@ -22,7 +22,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         private readonly T[] _items;
         protected Il2CppArrayBase(T[] items) { _items = items; }
         public int Length => _items.Length;
-        public T this[int i] { get => _items[i]; set => _items[i] = value; }
+        public T this[int i] => _items[i];
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -69,11 +69,7 @@ namespace Il2CppSystem
         public override string ToString() => _id.ToString();
     }
 
-    public class Nullable<T> where T : struct
-    {
-        public Nullable(T value) { Value = value; }
-        public T Value { get; }
-    }
+    public class Nullable<T> where T : struct { }
 }
 
 namespace Il2CppSystem.Collections.Generic
@@ -103,6 +99,6 @@ namespace Il2CppFishNet.Managing.Server
 
 namespace Il2CppFishNet.Object
 {
-    public enum DespawnType { Destroy, Pool }
+    public enum DespawnType { Destroy }
     public class NetworkObject : UnityEngine.MonoBehaviour { }
 }

@@ -22,13 +22,11 @@ namespace S1API.Money
     public static class Money
     {
         public static float Balance { get; private set; }
-        public static readonly List<(string Name, float Amount, string Note)> Transactions = new List<(string, float, string)>();
 
         /// <summary>Pays amount * quantity into the bank account (or takes it out when negative), and prints it.</summary>
         public static void CreateOnlineTransaction(string name, float amount, float quantity, string note)
         {
             Balance += amount * quantity;
-            Transactions.Add((name, amount * quantity, note));
             Console.WriteLine($"[bank] {amount * quantity:+$#,0;-$#,0;$0} {name} ({note}); balance ${Balance:N0}");
         }
     }
@@ -87,7 +85,7 @@ namespace S1API.UI
         public static Text Text(string name, string text, Transform parent, int size, TextAnchor anchor = TextAnchor.UpperLeft, FontStyle style = FontStyle.Normal)
         {
             var t = Child(name, parent).AddComponent<Text>();
-            t.text = text; t.fontSize = size; t.alignment = anchor; t.fontStyle = style;
+            t.text = text; t.fontSize = size;
             return t;
         }
 

@@ -179,17 +179,13 @@ namespace UnityEngine
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
     }
 
-    public class Texture : Object
-    {
-        public int width { get; protected set; }
-        public int height { get; protected set; }
-    }
+    public class Texture : Object { public int width { get; protected set; } }
 
     public class Texture2D : Texture
     {
         public static Texture2D whiteTexture { get; } = new Texture2D(4, 4, TextureFormat.RGBA32, false);
         private Color32[] _pixels;
-        public Texture2D(int w, int h, TextureFormat format, bool mipChain) { width = w; height = h; _pixels = new Color32[w * h]; }
+        public Texture2D(int w, int h, TextureFormat format, bool mipChain) { width = w; _pixels = new Color32[w * h]; }
         public void SetPixels32(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<Color32> px) => _pixels = px.ToArray();
         public void Apply() { }
     }
@@ -197,8 +193,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D tex, Rect r, Vector2 pivot) => new Sprite { texture = tex, rect = r };
+        public static Sprite Create(Texture2D tex, Rect r, Vector2 pivot) => new Sprite { texture = tex };
     }
 
     public class AudioClip : Object { }
@@ -273,20 +268,20 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Return = 13, Space = 32, Quote = 39, Minus = 45, Period = 46,
+        Backspace = 8, Return = 13, Space = 32, Quote = 39, Minus = 45, Period = 46,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
         KeypadEnter = 271,
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter }
     public enum FontStyle { Normal, Bold }
-    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum HorizontalWrapMode { Wrap }
     public enum TextureFormat { RGBA32 = 4 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum CursorLockMode { None, Locked, Confined }
-    [Flags] public enum HideFlags { None = 0, DontUnloadUnusedAsset = 32 }
+    public enum PrimitiveType { Cube }
+    public enum CursorLockMode { None, Locked }
+    [Flags] public enum HideFlags { DontUnloadUnusedAsset = 32 }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1 }
 
     /// <summary>Legacy input: reads the state that the host or a test sets, and throws once Throws is set.</summary>
