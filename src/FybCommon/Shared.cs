@@ -21,6 +21,9 @@ internal static class Shared
     /// <summary>The IDs of requests already collected, so that none is taken twice.</summary>
     private static readonly HashSet<string> Seen = new();
 
+    /// <summary>Each listened key's log as last read, so an unchanged log is not parsed again.</summary>
+    private static readonly Dictionary<string, string> LastRead = new();
+
     private static VariableDatabase Database => NetworkSingleton<VariableDatabase>.Instance;
 
     public static void Set(string key, string value)
@@ -42,7 +45,7 @@ internal static class Shared
     {
         try
         {
-            var log = Log(key);
+            var log = Parse(Database?.GetValue<string>(RequestPrefix + key));
             log.Add(new[] { Guid.NewGuid().ToString("N"), value ?? "" });
             Database?.SetVariableValue(RequestPrefix + key, JsonSerializer.Serialize(log), network: true);
         }
@@ -74,7 +77,10 @@ internal static class Shared
         {
             try
             {
-                foreach (var entry in Log(pair.Key))
+                var text = Database?.GetValue<string>(RequestPrefix + pair.Key);
+                if (LastRead.TryGetValue(pair.Key, out var last) && last == text) continue;
+                LastRead[pair.Key] = text;
+                foreach (var entry in Parse(text))
                     if (entry.Length == 2 && Seen.Add(entry[0])) pair.Value.Enqueue(entry[1]);
             }
             catch { }
@@ -85,11 +91,11 @@ internal static class Shared
     {
         Queues.Clear();
         Seen.Clear();
+        LastRead.Clear();
     }
 
-    private static List<string[]> Log(string key)
+    private static List<string[]> Parse(string text)
     {
-        var text = Database?.GetValue<string>(RequestPrefix + key);
         return string.IsNullOrEmpty(text) ? new List<string[]>() : JsonSerializer.Deserialize<List<string[]>>(text) ?? new List<string[]>();
     }
 }

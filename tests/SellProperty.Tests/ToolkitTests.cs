@@ -83,6 +83,9 @@ namespace SellProperty.Tests
             Assert.Equal(new[] { "a", "b" }, FortifyApi.TakeRequests("ask"));
             FortifyApi.Frame();
             Assert.Empty(FortifyApi.TakeRequests("ask"));
+            FortifyApi.SendRequest("ask", "c");
+            FortifyApi.Frame();
+            Assert.Equal(new[] { "c" }, FortifyApi.TakeRequests("ask"));
         }
 
         [Fact]
