@@ -147,6 +147,7 @@ namespace FybCommon
             // Cleared before reading, so nothing from a slot loaded earlier carries into this one.
             _data = new Dictionary<string, string>();
             _file = FileFor(SavePath());
+            bool read = true;
             try
             {
                 if (_file != null && File.Exists(_file))
@@ -169,9 +170,11 @@ namespace FybCommon
                     Migrate();  // a save from before this mod had its own file
                 }
             }
-            catch (Exception e) { Log("Couldn't read the save (" + e.Message + "); starting fresh."); }
+            // After a file that couldn't be read (locked, an I/O error) nothing is written this
+            // session; one that reads but isn't valid JSON is replaced at the next save.
+            catch (Exception e) { read = e is JsonException; Log("Couldn't read the save (" + e.Message + "); starting fresh" + (read ? "." : ", and nothing is saved this session.")); }
             // DataReady is set before AfterLoad, so handlers can already call GetData.
-            _readThisSession = true; DataReady = true;
+            _readThisSession = read; DataReady = true;
             Log(FybLink.Present ? "Linked up with Fortify Your Base " + LinkedVersion + "." : "Running on its own.");
             try { AfterLoad?.Invoke(); } catch (Exception e) { Log("Load: " + e.Message); }
         }
@@ -196,7 +199,9 @@ namespace FybCommon
                     if (p.Value.ValueKind == JsonValueKind.String) { _data[p.Name] = p.Value.GetString(); n++; }
                 if (n > 0) Log("Picked up this save's progress from Fortify Your Base's save file.");
             }
-            catch (Exception e) { Log("Couldn't read Fortify Your Base's save file (" + e.Message + ")."); }
+            // Only bad JSON is handled here; a file that can't be read goes up to OnLoaded, so this
+            // session writes no file of its own and the next load tries again.
+            catch (Exception e) when (e is JsonException) { Log("Couldn't read Fortify Your Base's save file (" + e.Message + ")."); }
         }
 
         static void OnSaving()

@@ -21,11 +21,11 @@ internal static class Keys
     public static bool Suppressed;
 
     /// <summary>
-    /// Matching is case-insensitive on the trimmed name. Null, blank or unknown names give the
-    /// fallback.
+    /// Matching is case-insensitive on the trimmed name. Null, blank, numeric or unknown names give
+    /// the fallback.
     /// </summary>
     public static KeyCode Parse(string name, KeyCode fallback)
-        => string.IsNullOrWhiteSpace(name) || !Enum.TryParse<KeyCode>(name.Trim(), true, out var k) ? fallback : k;
+        => string.IsNullOrWhiteSpace(name) || int.TryParse(name, out _) || !Enum.TryParse<KeyCode>(name.Trim(), true, out var k) ? fallback : k;
 
     public static bool Down(KeyCode key) => !Suppressed && RawDown(key);
     public static bool Held(KeyCode key) => !Suppressed && RawHeld(key);

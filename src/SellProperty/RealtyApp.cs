@@ -203,8 +203,9 @@ namespace SellProperty
                 // Any change in a name or total changes the signature and rebuilds the list.
                 sb.Append(q.Name).Append(q.Total).Append(';');
             }
+            // Occupancy and the trunk count are in it too, so a row's note follows them.
             foreach (var c in cars)
-                sb.Append("car:").Append(c.Id).Append(c.Price).Append(';');
+                sb.Append("car:").Append(c.Id).Append(c.Price).Append(c.Occupied).Append(c.Stored).Append(';');
             // Share is a fraction; 0.75 shows as 75.
             int pct = Mathf.RoundToInt(Mathf.Clamp01(Realty.Share()) * 100f);
             string head = owned.Count == 0 && cars.Count == 0

@@ -120,6 +120,12 @@ namespace SellProperty.Tests
             Assert.False(Place("barn").IsOwned);
             Assert.Contains("Kept 1 sold place(s) on the market.", Log);
             Assert.Equal(before, Money.Balance);
+
+            // A file that can't be read at load is not saved over with nothing.
+            using (File.Open(FileFor(Save), FileMode.Open, FileAccess.Read, FileShare.None)) Load(folder: Save);
+            Assert.Contains("Couldn't read the save", Log);
+            Game.Save();
+            Assert.Contains("[\\u0022barn\\u0022]", File.ReadAllText(FileFor(Save)));
         }
 
         [Fact]
@@ -139,6 +145,9 @@ namespace SellProperty.Tests
             var old = Path.Combine(Root, "UserData", "HoldTheFort", "Saves", Path.GetFileName(FileFor(other)));
             Directory.CreateDirectory(Path.GetDirectoryName(old));
             File.WriteAllText(old, """{ "Addons": { "SoldProperties": "[\"barn\"]" } }""");
+            // While it can't be read, a save writes nothing that would stop the next load from trying again.
+            using (File.Open(old, FileMode.Open, FileAccess.Read, FileShare.None)) Load(folder: other);
+            Game.Save();
             Load(folder: other);
             Assert.Contains("Picked up this save's progress from Fortify Your Base's save file.", Log);
             Assert.False(Place("barn").IsOwned);
