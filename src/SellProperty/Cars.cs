@@ -44,7 +44,7 @@ namespace SellProperty
         /// <summary>The GUID that names this car on every machine, or null.</summary>
         public static string IdOf(Il2CppScheduleOne.Vehicles.LandVehicle v)
         {
-            try { Il2CppSystem.Guid id = v.GUID; return id.ToString(); }
+            try { return v.GUID.ToString(); }
             catch { return null; }
         }
 

@@ -324,10 +324,10 @@ namespace SellProperty
             catch { }
             try
             {
-                string listing = p.IsOwnedVariable;
+                string ownedVariable = p.IsOwnedVariable;
                 Il2CppScheduleOne.Variables.VariableDatabase database = Il2CppScheduleOne.DevUtilities.NetworkSingleton<Il2CppScheduleOne.Variables.VariableDatabase>.Instance;
-                if (database != null && !string.IsNullOrEmpty(listing))
-                    database.SetVariableValue(listing, "false", true);
+                if (database != null && !string.IsNullOrEmpty(ownedVariable))
+                    database.SetVariableValue(ownedVariable, "false", true);
             }
             catch { }
 

@@ -322,14 +322,14 @@ namespace SellProperty
         {
             if (v == null || _confirm == null) return;
             var c = Cars.Price(v);
-            string sb = $"<size=26><b>Sell your {c.Name}?</b></size>\n\nYou get <b>${c.Price:N0}</b> in your bank account"
-                      + $" ({Mathf.RoundToInt(Mathf.Clamp01(Realty.Share()) * 100f)}% of the ${c.Paid:N0} it cost).";
+            string text = $"<size=26><b>Sell your {c.Name}?</b></size>\n\nYou get <b>${c.Price:N0}</b> in your bank account"
+                        + $" ({Mathf.RoundToInt(Mathf.Clamp01(Realty.Share()) * 100f)}% of the ${c.Paid:N0} it cost).";
             // These are warnings only; Sell stays offered, and Cars.Sell's returned message
             // reports the outcome.
-            if (c.Occupied) sb += "\n<color=#ffb27a>Someone's in it: everyone has to get out first.</color>";
-            if (c.Stored > 0) sb += $"\n<color=#ffb27a>Its trunk still has {c.Stored} item(s) in it: empty it first.</color>";
-            sb += "\n\nThe car is gone once it's sold.";
-            _confirmText.text = sb;
+            if (c.Occupied) text += "\n<color=#ffb27a>Someone's in it: everyone has to get out first.</color>";
+            if (c.Stored > 0) text += $"\n<color=#ffb27a>Its trunk still has {c.Stored} item(s) in it: empty it first.</color>";
+            text += "\n\nThe car is gone once it's sold.";
+            _confirmText.text = text;
             // Clearing the property keeps ConfirmSell on the car.
             _pending = null;
             _pendingCar = v;
