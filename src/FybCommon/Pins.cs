@@ -22,12 +22,12 @@ internal static class Pins
     /// </summary>
     private static readonly HashSet<nint> Held = new();
 
-    public static void Set(NPC nat, bool on)
+    public static void Set(NPC npc, bool on)
     {
         try
         {
             // A null NPC or missing Movement is ignored, and errors are swallowed.
-            var m = nat != null ? nat.Movement : null;
+            var m = npc != null ? npc.Movement : null;
             if (m == null) return;
             if (on) Held.Add(m.Pointer);
             else Held.Remove(m.Pointer);
@@ -35,11 +35,11 @@ internal static class Pins
         catch { }
     }
 
-    public static bool IsHeld(NPC nat)
+    public static bool IsHeld(NPC npc)
     {
         try
         {
-            var m = nat != null ? nat.Movement : null;
+            var m = npc != null ? npc.Movement : null;
             return m != null && Held.Contains(m.Pointer);
         }
         catch { return false; }
@@ -58,7 +58,7 @@ internal static class Pins
             try
             {
                 // Every declared overload with either name gets the prefix.
-                if ((m.Name == "Warp" || m.Name == "Warp_Client"))
+                if (m.Name == "Warp" || m.Name == "Warp_Client")
                     h.Patch(m, prefix: new HarmonyMethod(typeof(Pins), nameof(WarpPrefix)));
                 // a held NPC's position always counts as valid, so it is not corrected
                 else if (m.Name == "IsNPCPositionValid" && m.ReturnType == typeof(bool))
@@ -100,10 +100,10 @@ internal static class Pins
     {
         try
         {
-            var nat = __instance != null ? __instance.npc : null;
+            var npc = __instance != null ? __instance.npc : null;
             // NPCs that are not held run the normal update. Returning false below skips it.
-            if (nat == null || !IsHeld(nat)) return true;
-            var a = nat.Avatar != null ? nat.Avatar.Animation : null;
+            if (npc == null || !IsHeld(npc)) return true;
+            var a = npc.Avatar != null ? npc.Avatar.Animation : null;
             if (a != null) { a.SetMotion(Vector3.zero, false); a.SetDirection(0f); a.SetStrafe(0f); }
             return false;
         }

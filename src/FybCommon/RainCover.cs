@@ -1,4 +1,3 @@
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.PlayerScripts;
@@ -94,8 +93,7 @@ internal static class RainCover
 
             // Rain also draws through URP renderer features: any active feature whose name or
             // type contains "rain" is switched off.
-            var urp = (Il2CppObjectBase)GraphicsSettings.currentRenderPipeline;
-            var asset = urp?.TryCast<UniversalRenderPipelineAsset>();
+            var asset = GraphicsSettings.currentRenderPipeline?.TryCast<UniversalRenderPipelineAsset>();
             Il2CppReferenceArray<ScriptableRendererData> datas = asset != null ? asset.m_RendererDataList : null;
             for (int i = 0; datas != null && i < datas.Length; i++)
             {
@@ -106,7 +104,7 @@ internal static class RainCover
                 {
                     var f = e.Current;
                     if (f == null || !f.isActive) continue;
-                    string tn = ((Il2CppSystem.Object)f).GetIl2CppType().Name;
+                    string tn = f.GetIl2CppType().Name;
                     if ((f.name + " " + tn).IndexOf("rain", StringComparison.OrdinalIgnoreCase) >= 0)
                     { f.SetActive(false); HiddenFeatures.Add(f); }
                 }

@@ -1,7 +1,6 @@
 using System;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.Persistence;
-using FybCommon;
 
 namespace FybCommon;
 
