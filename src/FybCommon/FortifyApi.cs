@@ -31,7 +31,7 @@ namespace FybCommon
 
         public static bool Linked => FybLink.Present;
         public static string LinkedVersion => FybLink.Present ? Safe(FybLink.Version, "?") : null;
-        static readonly List<string> DrawnIds = new List<string>();
+        static readonly List<string> DrawnIdPrefixes = new List<string>();
 
         static int _inGameFrame = -1;
         public static bool InGame
@@ -82,7 +82,7 @@ namespace FybCommon
         {
             _log = mod.LoggerInstance;
             _folder = folder;
-            DrawnIds.AddRange(keepDrawnIdPrefixes);
+            DrawnIdPrefixes.AddRange(keepDrawnIdPrefixes);
             var cat = MelonPreferences.CreateCategory(folder, title);
             _devKeys = cat.CreateEntry("DevKeys", false, "Developer keys", "Test keys (for the mod's author).");
             _use = Keys.Parse(cat.CreateEntry("UseKey", "E", "Use key",
@@ -189,10 +189,10 @@ namespace FybCommon
             {
                 // Looks for the same file name under UserData/HoldTheFort/Saves, so it only finds
                 // a match when that save was named the same way.
-                var vanilla = Path.Combine(MelonEnvironment.UserDataDirectory, "HoldTheFort", "Saves", Path.GetFileName(_file));
-                if (!File.Exists(vanilla)) return;
-                if (SaveStamp.IsStale(vanilla, null)) return;
-                using var doc = JsonDocument.Parse(File.ReadAllText(vanilla));
+                var fortifySave = Path.Combine(MelonEnvironment.UserDataDirectory, "HoldTheFort", "Saves", Path.GetFileName(_file));
+                if (!File.Exists(fortifySave)) return;
+                if (SaveStamp.IsStale(fortifySave, null)) return;
+                using var doc = JsonDocument.Parse(File.ReadAllText(fortifySave));
                 if (!doc.RootElement.TryGetProperty("Addons", out var block) || block.ValueKind != JsonValueKind.Object) return;
                 int n = 0;
                 foreach (var p in block.EnumerateObject())
@@ -464,7 +464,7 @@ namespace FybCommon
         {
             // Runs every 2 seconds of unscaled time, does nothing until a load completes, and does
             // nothing if no prefixes were given.
-            if (DrawnIds.Count == 0 || Time.unscaledTime < _nextDraw || !_loaded) return;
+            if (DrawnIdPrefixes.Count == 0 || Time.unscaledTime < _nextDraw || !_loaded) return;
             _nextDraw = Time.unscaledTime + 2f;
             try
             {
@@ -479,7 +479,7 @@ namespace FybCommon
                     if (!mine)
                     {
                         string id = n.ID ?? "";
-                        foreach (var p in DrawnIds)
+                        foreach (var p in DrawnIdPrefixes)
                             if (id.StartsWith(p, StringComparison.Ordinal)) { mine = true; break; }
                         if (!mine) continue;
                         Drawn.Add(n.Pointer);

@@ -165,7 +165,7 @@ namespace SellProperty.Tests
             FortifyApi.KeepDrawn(first);
             Assert.Equal((200f, 16900f), (first.Avatar._cullingRange, first.Avatar._visibilityRangeSqr));
 
-            var prefixes = (List<string>)typeof(FortifyApi).GetField("DrawnIds", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var prefixes = (List<string>)typeof(FortifyApi).GetField("DrawnIdPrefixes", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             prefixes.Add("employee_barn_");
             try
             {
